@@ -11,7 +11,7 @@ namespace masterEmulatorTester
         /// </summary>
         private static byte packet_counter = 0;
 
-        private static byte lost_packets = 0;
+        private static int lost_packets = 0;
 
         private static int received_packets = 0;
 
@@ -214,7 +214,6 @@ namespace masterEmulatorTester
             if (!first_run && counter_diff > 0)
             {
                 Console.WriteLine(string.Format("Lost {0:d} packets", counter_diff));
-                // The byte total wraps past 255, so long runs can under-report lost packets.
                 lost_packets += counter_diff;
             }
 
