@@ -101,7 +101,8 @@ namespace masterEmulatorTester
 
             //waiting for the start message
             Console.WriteLine("ready");
-            while (Console.ReadLine().CompareTo("start") != 0);
+            string line;
+            while ((line = Console.ReadLine()) != null && line.CompareTo("start") != 0);
 
             //Set bluetooth address where you wish to connect
             //Replaced this scan with hardcoded address due to conflicts with app that does not seem to affect others
@@ -110,8 +111,8 @@ namespace masterEmulatorTester
 
             deviceBtAddress = new BtDeviceAddress(deviceAddress);
                 
-            // The address is set just above, so this branch always runs.
-            if (deviceBtAddress != null)    //Valid device address so we can work with it
+            // The address is set just above, so this branch runs unless standard input closed before "start".
+            if (line != null && deviceBtAddress != null)    //Valid device address so we can work with it
             {
                 BtConnectionParameters connectionParameters = new BtConnectionParameters();
                 // Connection is first made at 7.5 ms and switched to the requested interval only
@@ -149,19 +150,19 @@ namespace masterEmulatorTester
                         Console.WriteLine("Discovery took " + delta.TotalMilliseconds + " ms");
 
                         //Yield execution until "stop" is written to the console 
-                        while (Console.ReadLine().CompareTo("stop") != 0);
+                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0);
                     }
                     catch (Exception e)
                     {
                         // On failure the program still waits for "stop" so the controlling side
                         // sees the same handshake.
                         Console.WriteLine(e.ToString());
-                        while (Console.ReadLine().CompareTo("stop") != 0) ;
+                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0) ;
                     }
                     }
                     else {
                         Console.WriteLine("Could not connect to device.");
-                        while (Console.ReadLine().CompareTo("stop") != 0) ;
+                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0) ;
                     }
                 }
 
