@@ -74,12 +74,8 @@ namespace masterEmulatorTester
             master.SetupAssignPipe(PipeType.Receive);
 
             //Opens channel
-            #region CHANGE
 
-            #region NEW
             master.Open("006RYE3E");
-            #endregion
-            #endregion
 
 
 
