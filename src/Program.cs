@@ -189,13 +189,13 @@ namespace masterEmulatorTester
         static void master_DataReceived(object sender, PipeDataEventArgs e)
         {
 
-            setting(e); 
+            CountPacket(e); 
         }
 
         /// <summary>
         /// Runs once per received packet and updates the shared counters with no locking.
         /// </summary>
-        static void setting(PipeDataEventArgs e)
+        static void CountPacket(PipeDataEventArgs e)
         {
             // Only the first byte of each packet is read as a sequence counter; an empty payload
             // throws.
