@@ -74,7 +74,6 @@ namespace masterEmulatorTester
             master.SetupAssignPipe(PipeType.Receive);
 
             //Opens channel
-
             master.Open("006RYE3E");
 
 
