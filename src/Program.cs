@@ -96,8 +96,7 @@ namespace masterEmulatorTester
 
             //waiting for the start message
             Console.WriteLine("ready");
-            string line;
-            while ((line = Console.ReadLine()) != null && line.CompareTo("start") != 0);
+            bool started = WaitFor("start");
 
             //Set bluetooth address where you wish to connect
             //Replaced this scan with hardcoded address due to conflicts with app that does not seem to affect others
@@ -107,7 +106,7 @@ namespace masterEmulatorTester
             deviceBtAddress = new BtDeviceAddress(deviceAddress);
                 
             // The address is set just above, so this branch runs unless standard input closed before "start".
-            if (line != null && deviceBtAddress != null)    //Valid device address so we can work with it
+            if (started && deviceBtAddress != null)    //Valid device address so we can work with it
             {
                 BtConnectionParameters connectionParameters = new BtConnectionParameters();
                 // Connection is first made at 7.5 ms and switched to the requested interval only
@@ -145,19 +144,19 @@ namespace masterEmulatorTester
                         Console.WriteLine("Discovery took " + delta.TotalMilliseconds + " ms");
 
                         //Yield execution until "stop" is written to the console 
-                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0);
+                        WaitFor("stop");
                     }
                     catch (Exception e)
                     {
                         // On failure the program still waits for "stop" so the controlling side
                         // sees the same handshake.
                         Console.WriteLine(e.ToString());
-                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0) ;
+                        WaitFor("stop");
                     }
                     }
                     else {
                         Console.WriteLine("Could not connect to device.");
-                        while ((line = Console.ReadLine()) != null && line.CompareTo("stop") != 0) ;
+                        WaitFor("stop");
                     }
                 }
 
@@ -166,6 +165,16 @@ namespace masterEmulatorTester
 
             //Closes all connections; happens when the program stops running
             master.Close();
+        }
+
+        /// <summary>
+        /// Reads standard input until the command arrives; false if input closes first.
+        /// </summary>
+        static bool WaitFor(string command)
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null && line.CompareTo(command) != 0);
+            return line != null;
         }
 
         static void master_Connected(object sender, EventArgs e)
